@@ -13,11 +13,12 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID, Name, Version;
+        public string GUID, Name;
 
+        // The version is only shown by the real loader.
         public BepInPlugin(string guid, string name, string version)
         {
-            GUID = guid; Name = name; Version = version;
+            GUID = guid; Name = name;
         }
     }
 

@@ -89,7 +89,7 @@ namespace UnityEngine
             target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(target, null);
     }
 
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public enum KeyCode { None = 0, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15 }
 
@@ -148,9 +148,9 @@ namespace UnityEngine
         public Color textColor;
     }
 
-    public enum TextAnchor { UpperLeft, MiddleCenter = 4 }
+    public enum TextAnchor { MiddleCenter = 4 }
 
-    public enum FontStyle { Normal, Bold }
+    public enum FontStyle { Bold = 1 }
 
     public struct Rect
     {
