@@ -23,7 +23,7 @@ internal static class Program
     }
 
     private static void Print(string step) =>
-        Console.WriteLine(step + ": " + string.Join("  ", Item.allItems.Select(i => i.id + " " + i.condition.ToString("0.00"))));
+        Console.WriteLine(step + ": " + string.Join("  ", Item.allItems.Where(i => i != null).Select(i => i.id + " " + i.condition.ToString("0.00"))));
 
     private static void Main()
     {
@@ -52,6 +52,8 @@ internal static class Program
         new RecipeItem { destroyItem = false }.UseItem(pickaxe);
         Engine.RunFrame(1f);
         Print("after crafting (wrench used up, pickaxe left in place)");
+        // The game then destroys the used-up material; the plug-in drops it on its next sweep.
+        UnityEngine.Object.Destroy(wrench.gameObject);
 
         var jetpack = Make("jetpack");
         jetpack.condition = 0.6f;
