@@ -201,7 +201,7 @@ namespace NoDurability
         /// <summary>
         /// Lazily parsed id lists; null means they must be re-read from config on the next Decide.
         /// </summary>
-        private static System.Collections.Generic.HashSet<string> fuel, extra, excluded;
+        private static HashSet<string> fuel, extra, excluded;
 
         public static void Reset()
         {
@@ -216,9 +216,9 @@ namespace NoDurability
         /// For example "Torch; lantern,,x" gives {Torch, lantern, x} and matches "torch" too; empty
         /// or null input gives an empty set.
         /// </summary>
-        private static System.Collections.Generic.HashSet<string> Parse(string s)
+        private static HashSet<string> Parse(string s)
         {
-            var h = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var h = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (string.IsNullOrEmpty(s)) return h;
             foreach (var t in s.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 h.Add(t.Trim());
