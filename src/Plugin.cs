@@ -44,7 +44,7 @@ namespace NoDurability
         /// empties the per-id cache.
         /// </summary>
         internal static ConfigEntry<bool> Tools;
-        internal static ConfigEntry<bool> Weapons;
+        internal static ConfigEntry<bool> Guns;
         internal static ConfigEntry<bool> Wearables;
         internal static ConfigEntry<bool> Containers;
         internal static ConfigEntry<bool> Batteries;
@@ -64,7 +64,7 @@ namespace NoDurability
 
             Tools = Config.Bind("Items", "Tools", true,
                 "Tools and melee weapons: pickaxes, shovels, wrenches, machetes, knives, drills, ...");
-            Weapons = Config.Bind("Items", "Guns", true,
+            Guns = Config.Bind("Items", "Guns", true,
                 "Guns don't wear out when you shoot them.");
             Wearables = Config.Bind("Items", "Wearables", true,
                 "Armor, helmets, clothes, shoes, climbing claws, ...");
@@ -267,7 +267,7 @@ namespace NoDurability
             if (Plugin.Batteries.Value && (s is BatteryInfo || it.GetComponent<BatteryItem>() != null)) return true;
 
             // Guns
-            if (Plugin.Weapons.Value && it.GetComponent<GunScript>() != null) return true;
+            if (Plugin.Guns.Value && it.GetComponent<GunScript>() != null) return true;
             // Containers
             if (Plugin.Containers.Value && (s.category == "container" || it.GetComponent<Container>() != null)) return true;
             // Tools
