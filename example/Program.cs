@@ -1,6 +1,7 @@
 // Plays the host's part: loads the plug-in as the mod loader does, then acts as the game, which
 // makes items, wears them and runs frames, printing each item's condition after every step.
 using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 
@@ -66,7 +67,7 @@ internal static class Program
         Engine.RunFrame(1f);
         for (int i = 0; i < 2; i++) Wear();
         Print("after F7 and 2 frames of wear");
-        Console.WriteLine("config file: " + System.IO.File.ReadAllLines(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "nodurability.cfg")).First(l => l.StartsWith("Enabled")));
+        Console.WriteLine("config file: " + File.ReadAllLines(Path.Combine(BepInEx.Paths.ConfigPath, "nodurability.cfg")).First(l => l.StartsWith("Enabled")));
 
         Engine.PressKey(KeyCode.F7);
         Engine.RunFrame(1f);
